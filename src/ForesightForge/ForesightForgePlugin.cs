@@ -74,6 +74,22 @@ namespace ForesightForge
             }
         }
 
+        /// <summary>
+        /// Same resolution order as EffectiveOutcomeMode, without the master toggle; a client uses
+        /// the host's ratio, and 3 until the host's settings arrive.
+        /// </summary>
+        public static int EffectiveIdolUpgradeRatio
+        {
+            get
+            {
+                if (ZNet.instance == null || ZNet.instance.IsServer())
+                {
+                    return ConfigIdolUpgradeRatio != null ? ConfigIdolUpgradeRatio.Value : 3;
+                }
+                return s_serverHasMod ? s_serverRatio : 3;
+            }
+        }
+
         
         /// <summary>
         /// Removes an idol from the known recipes while the player has not yet discovered its input
@@ -174,7 +190,7 @@ private Harmony m_harmony;
                 )
             );
 
-            // Uses the effective value, so on a client connected to a modded host the host's
+            // Both use the effective value, so on a client connected to a modded host the host's
             // setting still wins.
             ConfigEnableIdolTransmutation.SettingChanged += (_, __) =>
             {
@@ -183,7 +199,7 @@ private Harmony m_harmony;
 
             ConfigIdolUpgradeRatio.SettingChanged += (_, __) =>
             {
-                IdolRecipes.UpdateRecipeRatios(ConfigIdolUpgradeRatio.Value);
+                IdolRecipes.UpdateRecipeRatios(EffectiveIdolUpgradeRatio);
             };
 
             // Patches are registered under the plugin GUID, so UnpatchSelf in OnDestroy removes
@@ -217,9 +233,9 @@ private Harmony m_harmony;
 
             ZLog.Log($"[ForesightForge] Server handshake updated: ServerHasMod={s_serverHasMod}, Mode={s_serverOutcomeMode}, Transmute={s_serverEnableTransmutation}, Ratio={s_serverRatio}:1");
             
-            // On the host this reads local config, not the value just stored.
+            // On the host these read local config, not the values just stored.
             IdolRecipes.SetRecipesEnabled(EffectiveEnableIdolTransmutation);
-            IdolRecipes.UpdateRecipeRatios(s_serverRatio);
+            IdolRecipes.UpdateRecipeRatios(EffectiveIdolUpgradeRatio);
         }
     }
 }

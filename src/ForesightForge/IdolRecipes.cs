@@ -66,9 +66,9 @@ namespace ForesightForge
             // build.
             if (odb == null || odb.m_items == null || odb.m_items.Count == 0) return;
 
-            // The ratio is clamped to 1–10. A config of 0 gives 1, 25 gives 10, and a missing
-            // config gives 3.
-            int ratio = ForesightForgePlugin.ConfigIdolUpgradeRatio != null ? ForesightForgePlugin.ConfigIdolUpgradeRatio.Value : 3;
+            // The effective ratio is clamped to 1–10. A config of 0 gives 1, 25 gives 10, and a
+            // missing config gives 3.
+            int ratio = ForesightForgePlugin.EffectiveIdolUpgradeRatio;
             if (ratio < 1) ratio = 1;
             if (ratio > 10) ratio = 10;
 
@@ -82,7 +82,8 @@ namespace ForesightForge
             }
             else
             {
-                // On later calls, the ratio and enabled flag are refreshed from config.
+                // On later calls, the ratio and enabled flag are refreshed from the effective
+                // settings.
                 UpdateRecipeRatios(ratio);
                 if (altarStation != null)
                 {

@@ -235,6 +235,10 @@ namespace ValheimShared.UI
         {
             try
             {
+                // The game's own button carries its click sound; nothing plays when there is none.
+                Button gameButton = GetOrCreateButtonTemplate();
+                ButtonSfx sfx = gameButton != null ? gameButton.GetComponent<ButtonSfx>() : null;
+                if (sfx != null && sfx.m_sfxPrefab != null) UnityEngine.Object.Instantiate(sfx.m_sfxPrefab);
             }
             catch { }
         }
