@@ -40,7 +40,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
 
         public static float Distance(Vector3 a, Vector3 b)
@@ -52,19 +51,11 @@ namespace UnityEngine
 
     public struct Vector4
     {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
-
         public static Vector4 zero { get { return new Vector4(); } }
     }
 
     public struct Quaternion
     {
-        public float x;
-        public float y;
-        public float z;
         public float w;
 
         public static Quaternion identity { get { return new Quaternion { w = 1f }; } }
@@ -195,15 +186,13 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         Escape = 27
     }
 
     public enum CursorLockMode
     {
         None,
-        Locked,
-        Confined
+        Locked
     }
 
     /// <summary>What the host (or a test) sets for a frame; pressed and released states clear after it.</summary>
@@ -250,8 +239,7 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceCamera
     }
 
     public class Canvas : Behaviour
@@ -263,7 +251,6 @@ namespace UnityEngine
 
     public class CanvasGroup : Behaviour
     {
-        public float alpha = 1f;
     }
 
     public class CanvasRenderer : Component
@@ -272,11 +259,8 @@ namespace UnityEngine
 
     public enum TextAnchor
     {
-        UpperLeft,
         UpperCenter,
-        UpperRight,
         MiddleLeft,
-        MiddleCenter,
-        MiddleRight
+        MiddleCenter
     }
 }

@@ -134,10 +134,7 @@ namespace UnityEngine.UI
     {
         public enum Direction
         {
-            LeftToRight,
-            RightToLeft,
-            BottomToTop,
-            TopToBottom
+            LeftToRight
         }
 
         public class SliderEvent : UnityEvent<float>
@@ -226,7 +223,6 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained,
-            MinSize,
             PreferredSize
         }
 
