@@ -91,7 +91,7 @@ namespace BepInEx.Configuration
         public string Key { get; internal set; }
         public ConfigDescription Description { get; internal set; }
         public object DefaultValue { get; internal set; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
@@ -107,7 +107,7 @@ namespace BepInEx.Configuration
             get { return m_value; }
             set
             {
-                T held = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+                T held = Hold(value);
                 if (EqualityComparer<T>.Default.Equals(m_value, held)) return;
                 m_value = held;
                 m_file.Save();
@@ -118,12 +118,16 @@ namespace BepInEx.Configuration
         public override object BoxedValue
         {
             get { return Value; }
-            set { Value = (T)value; }
         }
 
         internal void Load(T value)
         {
-            m_value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+            m_value = Hold(value);
+        }
+
+        private T Hold(T value)
+        {
+            return Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
         }
     }
 

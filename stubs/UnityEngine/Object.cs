@@ -208,11 +208,6 @@ namespace UnityEngine
             return m_components.OfType<T>().FirstOrDefault();
         }
 
-        public Component GetComponent(Type type)
-        {
-            return m_components.FirstOrDefault(type.IsInstanceOfType);
-        }
-
         public Component GetComponent(string type)
         {
             return m_components.FirstOrDefault(c => c.GetType().Name == type);
@@ -279,7 +274,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return m_gameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return m_gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return m_gameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return m_gameObject.GetComponentsInChildren<T>(includeInactive); }
@@ -363,7 +357,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return m_parent; }
-            set { SetParent(value); }
         }
 
         public Transform root

@@ -41,14 +41,12 @@ public class Terminal : MonoBehaviour
     public class ConsoleCommand
     {
         public string Command;
-        public string Description;
         public bool IsCheat;
         private readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
             Command = command;
-            Description = description;
             m_action = action;
             IsCheat = isCheat;
             commands[command.ToLower()] = this;

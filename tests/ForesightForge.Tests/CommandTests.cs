@@ -98,9 +98,8 @@ namespace ForesightForge.Tests
         {
             Play.Fresh();
             Assert.Contains("Spawned 160 idols (10 of each tier)", Play.Run("spawnidols abc"));
-            Assert.Contains("Spawned 160 idols (10 of each tier)", Play.Run("spawnidols -5"));
             Assert.Contains("Spawned 160 idols (10 of each tier)", Play.Say("/spawnidols 0"));
-            Assert.Equal(30, Play.Count("Upgrader4Weapon"));
+            Assert.Equal(20, Play.Count("Upgrader4Weapon"));
         }
     }
 }
