@@ -75,6 +75,11 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
         }
+
+        public bool Contains(Vector2 point)
+        {
+            return point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
+        }
     }
 
     public struct Color : IEquatable<Color>

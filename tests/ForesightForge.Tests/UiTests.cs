@@ -66,6 +66,9 @@ namespace ForesightForge.Tests
                 Mouse(20f, 140f, false, false, true);
                 Mouse(10f, 0f, true, true, false);
                 Mouse(50f, 40f, false, true, false);
+                Mouse(50f, 40f, false, false, true);
+                Mouse(10f, 400f, true, true, false);
+                Mouse(50f, 440f, false, true, false);
                 Assert.Equal(10f, panel.GetComponent<RectTransform>().anchoredPosition.x);
             }
             finally
@@ -77,7 +80,7 @@ namespace ForesightForge.Tests
         }
 
         [Fact]
-        public void A_banner_shows_its_title_and_status_and_drags_anywhere()
+        public void A_banner_shows_its_title_and_status_and_drags_only_when_pressed_on_it()
         {
             ValheimUiBanner banner = ValheimUiBuilder.CreateBanner("TestBanner", "Title", "Status", new Vector2(300f, 80f));
             Assert.Same(Root, banner.transform.parent);
@@ -94,6 +97,10 @@ namespace ForesightForge.Tests
             {
                 Mouse(-500f, -500f, true, true, false);
                 Mouse(-490f, -480f, false, true, false);
+                Mouse(-490f, -480f, false, false, true);
+                Assert.Equal(Vector2.zero, banner.GetComponent<RectTransform>().anchoredPosition);
+                Mouse(-140f, -30f, true, true, false);
+                Mouse(-130f, -10f, false, true, false);
                 Assert.Equal((10f, 20f), (banner.GetComponent<RectTransform>().anchoredPosition.x, banner.GetComponent<RectTransform>().anchoredPosition.y));
             }
             finally

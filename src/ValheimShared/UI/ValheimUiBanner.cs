@@ -131,9 +131,8 @@ namespace ValheimShared.UI
                 {
                     Vector2 mousePos = Input.mousePosition;
                     Vector2 localPoint;
-                    // Unlike the panel, there is no region check. Any press whose conversion
-                    // succeeds starts a drag.
-                    if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_bannerRt, mousePos, uiCam, out localPoint))
+                    // Only a press inside the banner's rectangle starts a drag.
+                    if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_bannerRt, mousePos, uiCam, out localPoint) && _bannerRt.rect.Contains(localPoint))
                     {
                         _isDragging = true;
                         _lastMousePos = mousePos;

@@ -162,7 +162,7 @@ namespace ValheimShared.UI
                     if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_panelRt, mousePos, uiCam, out localPoint))
                     {
                         // Header is the top strip inside the panel
-                        if (localPoint.y > (_panelRt.rect.height / 2f - 50f))
+                        if (_panelRt.rect.Contains(localPoint) && localPoint.y > (_panelRt.rect.height / 2f - 50f))
                         {
                             _isDragging = true;
                             _lastMousePos = mousePos;
