@@ -362,8 +362,14 @@ public static class InventoryGuiPatches
         // Execute crafting output creation with exact vanilla recipe amount quantity
         string outputPrefabName = (recipe.m_item.gameObject != null) ? recipe.m_item.gameObject.name : recipe.m_item.name;
         // The output is stamped with the player as crafter and added at recipe.m_amount, quality
-        // 1, variant 0.
-        player.GetInventory().AddItem(outputPrefabName, recipe.m_amount, 1, 0, player.GetPlayerID(), player.GetPlayerName(), new Vector2i(-1, -1), false, false, false);
+        // 1, variant 0. When the inventory has no room for it, the cost goes back and the craft is
+        // refused.
+        if (player.GetInventory().AddItem(outputPrefabName, recipe.m_amount, 1, 0, player.GetPlayerID(), player.GetPlayerName(), new Vector2i(-1, -1), false, false, false) == null)
+        {
+            if (!isFreeCheat) player.GetInventory().AddItem(fallbackName, costAmount, 1, 0, player.GetPlayerID(), player.GetPlayerName(), new Vector2i(-1, -1), false, false, false);
+            player.Message(MessageHud.MessageType.Center, "$inventory_full", 0, null);
+            return;
+        }
 
         // The done effect is preferred, and the generic craft effect plays only when the done
         // effect is missing.
@@ -413,8 +419,11 @@ public static class InventoryGuiPatches
         long originalCrafterID = upgradeItem.m_crafterID;
         string originalCrafterName = upgradeItem.m_crafterName;
 
-        // Consume normal costs
-        player.ConsumeResources(recipe.m_resources, targetQuality, 1, 1);
+        // Consume normal costs; either no-cost cheat makes the attempt free, as in transmutation
+        if (!player.NoCostCheat() && !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost))
+        {
+            player.ConsumeResources(recipe.m_resources, targetQuality, 1, 1);
+        }
 
         // Remove original item from inventory (keeping original enchant parameters saved)
         player.GetInventory().RemoveItem(upgradeItem);

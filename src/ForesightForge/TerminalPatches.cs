@@ -165,11 +165,12 @@ namespace ForesightForge
                         // recipe refresh below can treat it as discovered.
                         player.AddKnownItem(itemDrop.m_itemData);
                     }
-                    // Add to inventory
-                    player.GetInventory().AddItem(idolNames[i], count, 1, 0, player.GetPlayerID(), player.GetPlayerName(), new Vector2i(-1, -1), false, false, false);
-                    // The count is added whatever AddItem does. With all 16 prefabs present and
-                    // count 10, the result is 160.
-                    spawnedCount += count;
+                    // Add to inventory. Only a stack the inventory takes is counted. With all 16
+                    // prefabs present, room for each and count 10, the result is 160.
+                    if (player.GetInventory().AddItem(idolNames[i], count, 1, 0, player.GetPlayerID(), player.GetPlayerName(), new Vector2i(-1, -1), false, false, false) != null)
+                    {
+                        spawnedCount += count;
+                    }
                 }
             }
 

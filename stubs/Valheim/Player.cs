@@ -116,7 +116,8 @@ public class Inventory
 
     /// <summary>
     /// Builds the item from ObjectDB's prefab of that name, or returns null when there is none. A
-    /// stack joins a stack of the same item and quality while it fits.
+    /// stack joins a stack of the same item and quality while it fits, else takes a free slot of the
+    /// player's 8 × 4 grid, or is refused with null when all 32 are taken.
     /// </summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool equipped, bool pickedUp, bool isNew)
     {
@@ -129,6 +130,7 @@ public class Inventory
             same.m_stack += stack;
             return same;
         }
+        if (m_inventory.Count >= 32) return null;
         item.m_stack = stack;
         item.m_quality = quality;
         item.m_variant = variant;

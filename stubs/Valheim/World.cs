@@ -85,6 +85,7 @@ public static class World
         Localization.instance.m_translations["msg_upgrader_failed"] = "Refining {0} failed: it fell to level {1}";
         Localization.instance.m_translations["msg_upgrader_broke"] = "{0} broke at level {1}";
         Localization.instance.m_translations["msg_missingrequirement"] = "Missing requirements";
+        Localization.instance.m_translations["inventory_full"] = "Inventory full";
 
         var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
         Child(gui, "MessageHud", typeof(MessageHud));

@@ -37,6 +37,15 @@ namespace ForesightForge.Tests
             Assert.Equal("Transmuted Battle Idol 1", shown);
             Assert.Equal((2, 6), (Play.Count("Upgrader0Weapon"), Play.Count("Upgrader1Weapon")));
             Assert.False(Play.Rows().First(r => r.Recipe.name == FirstTransmutation).CanCraft);
+
+            // With no room for the output, the cost stays and nothing is claimed.
+            Play.Run("spawnidols 3");
+            Inventory inventory = Player.m_localPlayer.GetInventory();
+            inventory.RemoveItem(Play.Shared("Upgrader1Weapon").m_name, 9);
+            while (inventory.AddItem("Iron", 100, 1, 0, 0L, "", new Vector2i(-1, -1), false, false, false) != null) { }
+            Play.Select(r => r.Recipe.name == FirstTransmutation);
+            Assert.Equal("Inventory full", Play.Messages(InventoryGui.instance.OnCraftPressed));
+            Assert.Equal((5, 0), (Play.Count("Upgrader0Weapon"), Play.Count("Upgrader1Weapon")));
         }
 
         [Fact]
