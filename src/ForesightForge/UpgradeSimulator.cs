@@ -296,7 +296,7 @@ namespace ForesightForge
             try
             {
                 int successes = 0;
-                bool firstFailureRecorded = false;
+                bool nextRollRecorded = false;
 
                 // A look-ahead of 0 or less rolls nothing and returns SuccessCount 0 and
                 // NextFailure None. If every roll within the limit succeeds, NextFailure also
@@ -322,10 +322,10 @@ namespace ForesightForge
 
                     // This is set on the first pass whatever its outcome, so NextRoll is the roll
                     // for startQuality.
-                    if (!firstFailureRecorded)
+                    if (!nextRollRecorded)
                     {
                         p.NextRoll = roll;
-                        firstFailureRecorded = true;
+                        nextRollRecorded = true;
                     }
 
                     // A roll equal to the chance counts as a success.
@@ -467,8 +467,8 @@ namespace ForesightForge
                         // Without a matched prefab, later qualities cannot be keyed, so only the
                         // given seed is rolled.
                         if (string.IsNullOrEmpty(info.PrefabName)) break;
-                        int nextQaulityLevel = info.TargetQuality + q;
-                        int nextItemHash = prefabHash + nextQaulityLevel;
+                        int nextQualityLevel = info.TargetQuality + q;
+                        int nextItemHash = prefabHash + nextQualityLevel;
                         // Same keying as Predict. Without a local player there are no stored
                         // seeds, so only the fallback applies.
                         if (playerSeeds == null || !playerSeeds.TryGetValue(nextItemHash, out seedForSim))
