@@ -90,7 +90,7 @@ public static class InventoryGuiPatches
             // the transmute recipe-name prefix.
             CraftingStation station = player.GetCurrentCraftingStation();
             
-            // Check if current recipe is the custom Forest Heart refinement or Idol recipe
+            // Check if current recipe is a custom idol recipe
             bool isCustomRecipe = (recipe != null && recipe.m_item != null && (recipe.m_item.name.StartsWith("Upgrader") || (recipe.m_item.gameObject != null && recipe.m_item.gameObject.name.StartsWith("Upgrader")))) || 
                                   (recipe != null && recipe.name != null && recipe.name.StartsWith("Recipe_Transmute_Upgrader"));
 
@@ -122,7 +122,7 @@ public static class InventoryGuiPatches
             else
             {
                 // Custom rows never appear at other stations. With a null player, vanilla decides.
-                if (isCustomRecipe) return false; // Hide custom Forest Heart idol rows from normal forge tables
+                if (isCustomRecipe) return false; // Hide custom idol rows from normal forge tables
             }
         }
         return true;
@@ -259,8 +259,8 @@ public static class InventoryGuiPatches
 
         if (upgradeItem == null)
         {
-            // If no item is selected (selecting a Forest Heart to craft new refinement material)
-            // Intercept ONLY if the item type is Forest Heart/"Transmute_Upgrader" to prevent ANY other item duplication exploits!
+            // If no item is selected (selecting an idol to craft by transmutation)
+            // Intercept ONLY "Recipe_Transmute_Upgrader" recipes to prevent ANY other item duplication exploits!
             if (selectedRecipe != null && selectedRecipe.name != null && selectedRecipe.name.StartsWith("Recipe_Transmute_Upgrader"))
             {
                 ExecuteIdolTransmutation(__instance, player, station, selectedRecipe);
@@ -291,8 +291,8 @@ public static class InventoryGuiPatches
             return true; // Let vanilla handle missing resources notice
         }
 
-        // Identify the Forest Heart idol material used as upgrader resource
-        ItemDrop forestHeartIdolDrop = null;
+        // Identify the idol material used as upgrader resource
+        ItemDrop idolDrop = null;
         // The first requirement flagged as an upgrader resource is taken as the idol. Without one,
         // vanilla handles the attempt.
         if (selectedRecipe.m_resources != null)
@@ -302,21 +302,21 @@ public static class InventoryGuiPatches
                 Piece.Requirement req = selectedRecipe.m_resources[r];
                 if (req != null && req.m_upgraderResource && req.m_resItem != null)
                 {
-                    forestHeartIdolDrop = req.m_resItem;
+                    idolDrop = req.m_resItem;
                     break;
                 }
             }
         }
 
-        if (forestHeartIdolDrop == null || forestHeartIdolDrop.m_itemData == null || forestHeartIdolDrop.m_itemData.m_shared == null)
+        if (idolDrop == null || idolDrop.m_itemData == null || idolDrop.m_itemData.m_shared == null)
         {
             return true; // Fallback
         }
 
-        ItemDrop.ItemData forestHeartIdolData = forestHeartIdolDrop.m_itemData;
-        int idolTier = UpgradeSimulator.GetIdolTier(forestHeartIdolDrop);
+        ItemDrop.ItemData idolData = idolDrop.m_itemData;
+        int idolTier = UpgradeSimulator.GetIdolTier(idolDrop);
 
-        ExecuteTierScaledRefinement(__instance, player, station, selectedRecipe, upgradeItem, forestHeartIdolData, idolTier, targetQuality);
+        ExecuteTierScaledRefinement(__instance, player, station, selectedRecipe, upgradeItem, idolData, idolTier, targetQuality);
 
         return false; // Skip vanilla DoCrafting rolling logic
     }
@@ -342,14 +342,14 @@ public static class InventoryGuiPatches
         {
             // The count uses the shared item name first and the prefab name second, keeping the
             // larger of the two.
-            int currentStamina = player.GetInventory().CountItems(costItemName, -1, false);
-            if (currentStamina < costAmount)
+            int have = player.GetInventory().CountItems(costItemName, -1, false);
+            if (have < costAmount)
             {
                 // Fallback count check using prefab name
-                currentStamina = Math.Max(currentStamina, player.GetInventory().CountItems(fallbackName, -1, false));
+                have = Math.Max(have, player.GetInventory().CountItems(fallbackName, -1, false));
             }
 
-            if (currentStamina < costAmount)
+            if (have < costAmount)
             {
                 player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement", 0, null);
                 return;
@@ -404,7 +404,7 @@ public static class InventoryGuiPatches
         // repeated attempts at the same level always pass the same value. For example, a hash of H
         // and a target of 3 pass H + 3. The addition is unchecked by default and wraps on
         // overflow.
-        int playerUpgradeRandom = upgradeItemPrefab.GetStableHashCode() + targetQuality;
+        int itemHash = upgradeItemPrefab.GetStableHashCode() + targetQuality;
 
         // Save original item properties before removing it (to restore them on success or resist)
         string itemPrefab = (upgradeItem.m_dropPrefab != null) ? upgradeItem.m_dropPrefab.name : recipe.m_item.name;
@@ -431,7 +431,7 @@ public static class InventoryGuiPatches
         // By this point the costs are paid and the item is gone from the inventory. Every branch
         // below must add a fresh item back, except the break branch, which returns only the
         // refund.
-        float actualPlayerChance = player.GetItemUpgradeChance(playerUpgradeRandom);
+        float actualPlayerChance = player.GetItemUpgradeChance(itemHash);
         float idolSuccessChance = idolData.m_shared.m_upgradeChance;
         float idolBreakChance = idolData.m_shared.m_breakChance;
 
