@@ -640,13 +640,13 @@ namespace ValheimShared.UI
                 }
             }
 
-            RectTransform btnRt = ((Component)btn).GetComponent<RectTransform>();
+            RectTransform btnRt = btn.GetComponent<RectTransform>();
             btnRt.sizeDelta = sz;
 
             // Equal min and preferred sizes make layout groups keep the button at exactly sz,
             // which defaults to 120 by 32.
-            LayoutElement btnLe = ((Component)btn).GetComponent<LayoutElement>();
-            if (btnLe == null) btnLe = ((Component)btn).gameObject.AddComponent<LayoutElement>();
+            LayoutElement btnLe = btn.GetComponent<LayoutElement>();
+            if (btnLe == null) btnLe = btn.gameObject.AddComponent<LayoutElement>();
             btnLe.minWidth = sz.x;
             btnLe.preferredWidth = sz.x;
             btnLe.minHeight = sz.y;
@@ -764,15 +764,14 @@ namespace ValheimShared.UI
             buttonsOut = new List<Button>();
             if (tabs != null)
             {
-                // Splits the bar width across the tabs after the 5-unit gaps, which must match
-                // hlg.spacing, with 60 as a floor. 395 across 3 tabs gives (395 − 10) / 3 ≈ 128.3
+                // Splits the bar width across the tabs after the 5-unit gaps of hlg.spacing, with
+                // 60 as a floor. 395 across 3 tabs gives (395 − 10) / 3 ≈ 128.3
                 // each. 8 tabs would give 45, raised to 60, so the row (8 × 60 + 35 = 515) is
                 // wider than the bar. An empty array makes an empty bar.
-                float tabWidth = Mathf.Max(60f, (width - (tabs.Length - 1) * 5f) / tabs.Length);
+                float tabWidth = Mathf.Max(60f, (width - (tabs.Length - 1) * hlg.spacing) / tabs.Length);
                 for (int i = 0; i < tabs.Length; i++)
                 {
-                    int idx = i;
-                    Button btn = CreateTabButton(barGo.transform, tabs[i], idx, onTabSelected, tabWidth, height, fontSize);
+                    Button btn = CreateTabButton(barGo.transform, tabs[i], i, onTabSelected, tabWidth, height, fontSize);
                     buttonsOut.Add(btn);
                 }
             }
