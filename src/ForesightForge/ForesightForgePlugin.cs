@@ -147,7 +147,7 @@ namespace ForesightForge
                 catch { }
             }
         }
-private Harmony m_harmony;
+        private Harmony m_harmony;
 
         private void Awake()
         {

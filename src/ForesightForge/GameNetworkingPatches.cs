@@ -36,10 +36,9 @@ namespace ForesightForge
         {
             // The enum travels as an int, and this cast does not check that the value is a defined
             // member.
-            UpgradeSimulator.OutcomeMode outcomeMode = (UpgradeSimulator.OutcomeMode)mode;
             ForesightForgePlugin.SetServerConfig(
                 serverHasMod: true,
-                mode: outcomeMode,
+                mode: (UpgradeSimulator.OutcomeMode)mode,
                 enableTransmute: enableTransmute,
                 ratio: ratio
             );
